@@ -55,7 +55,12 @@ static class Tray
 
     static void Show()
     {
-        Process.Start(new ProcessStartInfo(Home) { UseShellExecute = true });
+        // Mono no longer hands a URL given to shell execute on to xdg-open, so on Linux the tray
+        // starts xdg-open itself.
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+            Process.Start(new ProcessStartInfo("xdg-open", Home) { UseShellExecute = false });
+        else
+            Process.Start(new ProcessStartInfo(Home) { UseShellExecute = true });
     }
 
     static void Quit()

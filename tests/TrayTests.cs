@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
@@ -136,6 +137,22 @@ public class TrayTests : IDisposable
             Wait("Updating...|True|False", () => host.Item(3));
             replies["GET /update"] = "{\"state\":\"idle\"}";
             Wait("Update|False|True", () => host.Item(3));
+        });
+    }
+
+    [Fact]
+    public void OpenShowsTheServicePage()
+    {
+        string opened = Path.GetTempFileName(), browser = opened + ".sh";
+        File.WriteAllText(browser, "echo \"$1\" > " + opened);
+        // With no desktop, xdg-open hands the page to $BROWSER.
+        Environment.SetEnvironmentVariable("BROWSER", "sh " + browser);
+        Run(host =>
+        {
+            host.Start();
+            host.Click(2);
+            Wait("http://127.0.0.1:17880", () => File.ReadAllText(opened).Trim());
+            Assert.False(host.Ended(0));
         });
     }
 
